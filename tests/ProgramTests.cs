@@ -60,7 +60,7 @@ namespace UE4Register.Tests
             }
             using (RegistryKey Builds = Registry.CurrentUser.OpenSubKey(BuildsPath))
             {
-                return Ours(Builds).Select(Name => Name + "=" + Builds.GetValue(Name)).OrderBy(Entry => Entry).ToArray();
+                return Ours(Builds).Select(Name => Name + "=" + Builds.GetValue(Name)).ToArray();
             }
         }
 
