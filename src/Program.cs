@@ -17,8 +17,9 @@ namespace UE4Register
             {
                 ProcessStartInfo proc = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName);
                 proc.Verb = "runas";
+                proc.WorkingDirectory = Environment.CurrentDirectory;
 
-                // The elevated copy starts with its own working folder and no arguments, and this
+                // The elevated copy starts in this working folder with no arguments, and this
                 // instance exits without waiting, so nothing is registered here.
                 Process.Start(proc);
             }
@@ -42,7 +43,7 @@ namespace UE4Register
                             // The key file is read through the slash-normalised path, while its
                             // existence was checked on the raw path; both name the same file on
                             // Windows.
-                            Key = File.ReadAllText(FixedPath + "/UE4Register.key");
+                            Key = File.ReadAllText(FixedPath + "/UE4Register.key").Trim();
                         }
                         else
                         {
@@ -50,6 +51,7 @@ namespace UE4Register
 							// generate some random key and register it with 
 							// the new directory.
                             Key = System.Guid.NewGuid().ToString();
+                            File.WriteAllText(KeyPath, Key);
                         }
 
                         // An empty key file skips registration for that folder rather than writing
@@ -93,6 +95,7 @@ namespace UE4Register
             }
             if (UnrealEngineKey == null)
             {
+                EpicGamesKey.Close();
                 Console.WriteLine(@"Unable to create the required registry entry 'Software\Epic Games\Unreal Engine'");
                 return;
             }
@@ -104,6 +107,8 @@ namespace UE4Register
             }
             if (BuildsKey == null)
             {
+                UnrealEngineKey.Close();
+                EpicGamesKey.Close();
                 Console.WriteLine(@"Unable to create the required registry entry 'Software\Epic Games\Unreal Engine\Builds'");
                 return;
             }
@@ -137,6 +142,9 @@ namespace UE4Register
                 BuildsRegistryKey.SetValue(Key, Directory);
                 BuildsRegistryKey.Close();
             }
+            BuildsKey.Close();
+            UnrealEngineKey.Close();
+            EpicGamesKey.Close();
 
         }
     }

@@ -84,13 +84,13 @@ namespace UE4Register.Tests
                 Builds.SetValue(Key + "-other", Root + "/Other");
             }
 
-            Run();
+            string[] First = Run();
             string[] Entries = Run();
 
             Assert.Equal(3, Entries.Length);
             Assert.Contains(Key + "=" + Root + "/Keyed", Entries);
             Assert.Contains(Key + "-other=" + Root + "/Other", Entries);
-            Assert.Single(Entries, Entry => Entry.EndsWith("=" + Root + "/Unkeyed"));
+            Assert.Contains(First.Single(Entry => Entry.EndsWith("=" + Root + "/Unkeyed")), Entries);
         }
     }
 }
